@@ -9,7 +9,7 @@ namespace SmartAssembly
 	/// Identifies an assembly
 	/// </summary>
 	[Serializable]
-	public class AssemblyIdentity
+	public partial class AssemblyIdentity
 	{
 		/// <summary>
 		/// Canonical representation of the neutral culture.

@@ -6,8 +6,7 @@ namespace SmartAssembly
 	/// <summary>
 	/// The class specifying the assembly's redirection.
 	/// </summary>
-	[Serializable]
-	public sealed class BindingRedirect
+	public partial class BindingRedirect
 	{		
 		/// <summary>
 		/// Initializes a new instance of the BindingRedirect class with its specified xml node.
@@ -28,51 +27,43 @@ namespace SmartAssembly
 				CheckXmlAttribute(xndbi, ref xac, ref str);
 				this._name = str;
 			}
+			InnerConstructor();
 			string str_old_ver = "oldVersion";
-			this._oldVersion = CheckVersionValue(out this._oldVerType, ref xac, ref str_old_ver);
+			Version oldVersion = CheckVersionValue(out this._oldVerType, ref xac, ref str_old_ver);
+			if(VersionType.Single == this._oldVerType)
+				this._oldVers.Add(oldVersion);
 			string str_new_ver = "newVersion";
-			this._newVersion = CheckVersionValue(out this._newVerType, ref xac, ref str_new_ver);
+			this._newVer = CheckVersionValue(out this._newVerType, ref xac, ref str_new_ver);
 			if(null != xac.GetNamedItem("name"))
-				this._newId = new AssemblyIdentity(this._name, this._pubKeyToken, "hex");
+				this._newAI = new AssemblyIdentity(this._name, this._pubKeyToken, null);
 		}
 		
 		public BindingRedirect(Version ver, AssemblyIdentity ai)
 		{
 			this._oldVerType = VersionType.Single;
-			this._oldVersion = ver;
+			this._oldVers = new System.Collections.ArrayList(new Version[]{ver});
 			this._newVerType = VersionType.Single;
-			this._newVersion = ver;
+			this._newVer = ver;
 			if(null != ai)
 			{
 				this._name = ai.Name;
 				this._pubKeyToken = ai.PublicKeyToken;
-				this._newId = ai;
+				this._newAI = ai;
 			}
 		}
 		
 		public BindingRedirect(Version oldVer, Version newVer, AssemblyIdentity ai)
 		{
 			this._oldVerType = VersionType.Single;
-			this._oldVersion = oldVer;
+			this._oldVers = new System.Collections.ArrayList(new Version[]{oldVer});
 			this._newVerType = VersionType.Single;
-			this._newVersion = newVer;
+			this._newVer = newVer;
 			if(null != ai)
 			{
 				this._name = ai.Name;
 				this._pubKeyToken = ai.PublicKeyToken;
-				this._newId = ai;
+				this._newAI = ai;
 			}
-		}
-		
-		public string GetRedirectString()
-		{
-			string old = null;
-			if((null != this._oldVersion) || (VersionType.Collection == this._oldVerType) || (VersionType.Range == this._oldVerType))
-				old = GetVersionRangeString(this._oldVersion, this._oldVerType);
-			string newV = null;
-			if(null != this._newVersion)
-				newV = this._newVersion.ToString();
-			return String.Format(CultureInfo.InvariantCulture, InnerHelper.StringTable.TmRedirectString, this._name, this._pubKeyToken, old, newV);
 		}
 		
 		/// <summary>
@@ -87,6 +78,8 @@ namespace SmartAssembly
 			
 			BindingRedirect obj2 = obj as BindingRedirect;
 			if((this.OldVersionBeginning != obj2.OldVersionBeginning) || (this.OldVersionEnding != obj2.OldVersionEnding))
+				return false;
+			if((this._newVer != obj2._newVer) || (this._newAI != obj2._newAI))
 				return false;
 			
 			string my = (null == _name) ? string.Empty : _name;
@@ -114,7 +107,7 @@ namespace SmartAssembly
 		{
 			if(null == ver)
 				return false;
-			int result = ver.CompareTo(this._oldVersion);
+			int result = ver.CompareTo(this.OldVersionBeginning);
 			if((result < 0) || (result == Int32.MaxValue))
 				return false;
 			
@@ -125,7 +118,9 @@ namespace SmartAssembly
 						return true;
 					break;
 				case VersionType.Range:
-					result = ver.CompareTo(this._oldExVersion);
+					if((VersionRange.Exclusive == this._oldBound1Type) && (0 == result))
+						break;
+					result = ver.CompareTo(this.OldVersionEnding);
 					if((result > 0) || (result == Int32.MaxValue))
 						break;
 						
@@ -134,25 +129,26 @@ namespace SmartAssembly
 					
 					return true;
 				case VersionType.Collection:
-					result = ver.CompareTo(this._oldExVersion);
+					result = ver.CompareTo(this.OldVersionEnding);
 					if((result > 0) || (result == Int32.MaxValue))
 						break;
 					if((0 == result) && (VersionRange.Inclusive == this._oldBound2Type))
 						return true;
 					
 					int cmp_ex_bound = 0;
-					foreach(Version item in this._oldVersions)
+					foreach(Version item in this._oldVers)
 					{
 						result = ver.CompareTo(item);
 						
 						if(0 != result)
 						{
-							cmp_ex_bound = this._oldExVersion.CompareTo(item);
+							cmp_ex_bound = this.OldVersionEnding.CompareTo(item);
 							
 							if((-1 == cmp_ex_bound) || (Int32.MaxValue == cmp_ex_bound))
 								break;
 							if((0 == cmp_ex_bound) && (VersionRange.Exclusive == this._oldBound2Type))
 								break;
+							continue;
 						}
 						
 						return true;
@@ -185,34 +181,12 @@ namespace SmartAssembly
 		    get { return new AssemblyIdentity(_name, _pubKeyToken, null); }
 		}
 		
-		public AssemblyIdentity NewIdentity
-		{
-			get { return this._newId; }
-		}
-		
-		/// <summary>
-		/// The type of the old version.
-		/// It may be VersionType.Single, VersionType.Collection or VersionType.Range.
-		/// </summary>
-		public VersionType OldVersionType
-		{
-			get { return this._oldVerType; }
-		}
-		
-		/// <summary>
-		/// This field is valid only if the OldVersionType field equals VersionType.Single.
-		/// </summary>
-		public Version OldVersion
-		{
-			get { return this._oldVersion; }
-		}
-		
 		/// <summary>
 		/// This property is valid only if the OldVersionType field equals VersionType.Range.
 		/// </summary>
 		public Version OldVersionBeginning
 		{
-			get { return this._oldVersion; }
+			get { return this.LowerOldVersion; }
 		}
 		
 		/// <summary>
@@ -220,18 +194,7 @@ namespace SmartAssembly
 		/// </summary>
 		public Version OldVersionEnding
 		{
-			get { return this._oldExVersion; }
-		}
-		
-		/// <summary>
-		/// This property is valid only if the OldVersionType field equals VersionType.Collection.
-		/// </summary>
-		public Version[] OldVersions
-		{
-			get
-			{
-				return this._oldVersions.ToArray(typeof(Version)) as Version[];
-			}
+			get { return this.UpperOldVersion; }
 		}
 		
 		/// <summary>
@@ -241,14 +204,6 @@ namespace SmartAssembly
 		public VersionType NewVersionType
 		{
 			get { return this._newVerType; }
-		}
-		
-		/// <summary>
-		/// This field is valid only if the NewVersionType field equals VersionType.Single.
-		/// </summary>
-		public Version NewVersion
-		{
-			get { return this._newVersion; }
 		}
 		
 		private void CheckXmlAttribute(XmlNode ownerNode, ref XmlAttributeCollection xac, ref string asmString2)
@@ -289,12 +244,12 @@ namespace SmartAssembly
 				if(VersionRange.Left_Inclusive == verString[0]){
 					this._oldBound1Type = VersionRange.Inclusive;
 				}
-				else if(-1 != verString[0]){
+				else if(VersionRange.Left_Exclusive != verString[0]){
 					throw new ArgumentException(String.Format(InnerHelper.StringTable.XN_InvalidVersion, verString, xa.OwnerElement.OuterXml));
 				}
 				
-				this._oldExVersion = new Version(verArray[1].Trim());
-				char b2 = verArray[2].Trim()[0];
+				this._oldVers = new System.Collections.ArrayList(new Version[]{newVersion, new Version(verArray[1].Trim())});
+				char b2 = verString[verString.Length - 1];
 				this._oldBound2Type = VersionRange.Exclusive;
 				if(VersionRange.Right_Inclusive == b2){
 					this._oldBound2Type = VersionRange.Inclusive;
@@ -315,15 +270,14 @@ namespace SmartAssembly
 				newVersion = new Version(verArray[0].Trim());
 				vt = VersionType.Collection;
 				this._oldBound1Type = VersionRange.Exclusive;
-				this._oldVersions = new System.Collections.ArrayList();
+				this._oldVers = new System.Collections.ArrayList();
 
-				for(int i = 1; i < verArray.Length; i++)
+				for(int i = 0; i < verArray.Length; i++)
 				{ // check version strings
-					this._oldVersions.Add(new Version(verArray[i].Trim()));
+					this._oldVers.Add(new Version(verArray[i].Trim()));
 				}
-				this._oldVersions.Sort();
+				this._oldVers.Sort();
 				this._oldBound2Type = VersionRange.Inclusive;
-				this._oldExVersion = (Version)(this._oldVersions[this._oldVersions.Count-1]);
 			}
 			else
 			{ // parse "Single"
@@ -333,72 +287,12 @@ namespace SmartAssembly
 			return newVersion;
 		}
 		
-		private string GetVersionRangeString(Version startVer, VersionType vt)
-		{
-			if(null == startVer)
-			{
-				switch(vt)
-				{
-					case VersionType.None: return null;
-					case VersionType.Range: throw new ArgumentNullException("startVer", InnerHelper.StringTable.InvalidArgument);
-					case VersionType.Collection: throw new ArgumentNullException("startVer", InnerHelper.StringTable.InvalidArgument);
-					case VersionType.Single: throw new ArgumentNullException("startVer", InnerHelper.StringTable.InvalidArgument);
-					default: throw new ArgumentException("vt", InnerHelper.StringTable.InvalidArgument);
-				}
-			}
-			switch(vt)
-			{
-				case VersionType.Single:
-					return startVer.ToString();
-				case VersionType.Collection:
-				{
-					System.Text.StringBuilder sb = new System.Text.StringBuilder();
-					sb.Append(startVer.ToString());
-					int itemIndex = 1;
-					while(true)
-					{
-						sb.Append(VersionRange.List_Separator);
-						sb.Append(' ');
-						sb.Append(this._oldVersions[itemIndex].ToString());
-						if(itemIndex == (this._oldVersions.Count - 1))
-							break;
-						itemIndex++;
-					}
-					sb.Append(VersionRange.List_Separator);
-					sb.Append(' ');
-					sb.Append(this._oldExVersion.ToString());
-					if(VersionRange.Inclusive == this._oldBound2Type)
-					{
-						sb.Append(' ');
-						sb.Append(VersionRange.Right_Inclusive);
-					}
-					return sb.ToString();
-				}
-				case VersionType.Range:
-				{
-					return String.Format(CultureInfo.InvariantCulture, InnerHelper.StringTable.TmVersionRangeString, 
-						((VersionRange.Inclusive == this._oldBound1Type) ? VersionRange.Left_Inclusive : VersionRange.Left_Exclusive), 
-						startVer, this._oldExVersion, 
-						((VersionRange.Inclusive == this._oldBound2Type) ? VersionRange.Right_Inclusive : VersionRange.Right_Exclusive));
-				}
-				default:
-					throw new ArgumentException("vt", InnerHelper.StringTable.InvalidArgument);
-			}
-		}
-		
 		private string _name = null;
 		private string _pubKeyToken = null;
 		
-		private VersionType _oldVerType = VersionType.None;
-		private VersionRange _oldBound1Type = VersionRange.Exclusive;
+		private VersionRange _oldBound1Type = VersionRange.Inclusive;
 		private VersionRange _oldBound2Type = VersionRange.Inclusive;
-		private Version _oldVersion = null;
-		private Version _oldExVersion = null;
-		private System.Collections.ArrayList _oldVersions = null;
 		
 		private VersionType _newVerType = VersionType.None;
-		private Version _newVersion = null;
-		
-		private AssemblyIdentity _newId = null;
 	}
 }

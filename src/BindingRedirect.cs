@@ -12,7 +12,7 @@ namespace SmartAssembly
 	/// a different assembly.
 	/// </summary>
 	[Serializable]
-	public class BindingRedirect
+	public partial class BindingRedirect
 	{
 		/// <summary>
 		/// The XML node name in the SmartAssembly.config

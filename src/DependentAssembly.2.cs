@@ -4,7 +4,7 @@ using System.Collections;
 namespace SmartAssembly
 {
 	[Serializable]
-	public sealed class DependentAssembly
+	public partial class DependentAssembly
 	{
 		public DependentAssembly(AssemblyIdentity id, XmlNode xndepa)
 		{
@@ -13,7 +13,8 @@ namespace SmartAssembly
 			if((null == xndepa) || (!xndepa.Name.Equals("dependentAssembly", StringComparison.InvariantCultureIgnoreCase)))
 				throw new ArgumentException("xndepa", InnerHelper.StringTable.InvalidNode);
 				
-			this._assemID = id;
+			this._identity = id;
+			InnerConstructor();
 			XmlNodeList xnl = xndepa.ChildNodes;
 			foreach(XmlNode node in xnl)
 			{
@@ -26,13 +27,15 @@ namespace SmartAssembly
 		
 		public DependentAssembly(AssemblyIdentity ai, Version ver)
         {
-            this._assemID = ai;
+            this._identity = ai;
+            InnerConstructor();
             SetXmlCodeBase(ver, null);
         }
         
         public DependentAssembly(AssemblyIdentity ai, Version ver, string uri)
         {
-            this._assemID = ai;
+            this._identity = ai;
+            InnerConstructor();
             SetXmlCodeBase(ver, uri);
         }
         
@@ -41,72 +44,22 @@ namespace SmartAssembly
             if (ver == null)
                 throw new ArgumentNullException("ver");
             if (uri == null)
-                _xmlCodeBase.Add(new VersionCodeBase(ver, uri));
+                _codeBases.Add(new CodeBase(ver, uri));
             else
             {
-                int count = this._xmlCodeBase.Count;
+                int count = this._codeBases.Count;
                 int idx;
                 for (idx = 0; idx < count; idx++)
                 {
-                    VersionCodeBase vc = (VersionCodeBase)this._xmlCodeBase[idx];
-                    if (ver.Equals(vc.Verion))
+                    CodeBase vc = (CodeBase)this._codeBases[idx];
+                    if (ver.Equals(vc.Version))
                         return;
-                    if (ver.CompareTo(vc.Verion) < 0)
+                    if (ver.CompareTo(vc.Version) < 0)
                         break;
                 }
-                _xmlCodeBase.Insert(idx, new VersionCodeBase(ver, uri));
+                _codeBases.Insert(idx, new CodeBase(ver, uri));
             }
         }
-
-        public BindingRedirect GetBindingRedirect(Version ver)
-        {
-            if(null != ver)
-              foreach(BindingRedirect br in this._bindingRedirs)
-              {
-                  if( br.IsOldVersionMatched(ver) )
-                      return br;
-              }
-            return null;
-        }
-        
-		public string GetExactAssemblyUri(Version ver)
-		{
-			if((null == ver) || (0 == this._xmlCodeBase.Count))
-				return null;
-			
-			int count = this._xmlCodeBase.Count;
-			int idx;
-			for (idx= 0; idx < count; idx ++)
-			{
-			    VersionCodeBase vc = (VersionCodeBase)this._xmlCodeBase[idx];
-			    if (ver.Equals(vc.Verion))
-			        return vc.CodeBase;
-			    if (ver.CompareTo( vc.Verion) < 0)
-			        break;
-			}
-			return null;
-		}
-		
-		public Version GetNewestVersion()
-		{
-		    if (0 == this._xmlCodeBase.Count)
-				return null;
-			else
-				return (this._xmlCodeBase[this._xmlCodeBase.Count - 1] as VersionCodeBase).Verion;
-		}
-	
-		public AssemblyIdentity AssemblyIdentity
-		{
-		    get { return this._assemID; }
-		}
-		
-		public BindingRedirect[] BindingRedirects
-		{
-			get
-			{
-				return this._bindingRedirs.ToArray(typeof(BindingRedirect)) as BindingRedirect[];
-			}
-		}
 
 		#region private functions
 		
@@ -133,13 +86,10 @@ namespace SmartAssembly
 				throw new ArgumentException("xndi", InnerHelper.StringTable.InvalidNode);
 			if(null == xndi)
 				return;
-			this._bindingRedirs.Add(new BindingRedirect(xndi, false));
+			this._redirects.Add(new BindingRedirect(xndi, false));
 		}
 
 		#endregion
 
-		AssemblyIdentity _assemID = null;
-		VersionCodeBaseCollection _xmlCodeBase = new VersionCodeBaseCollection();
-		ArrayList _bindingRedirs = new ArrayList();
 	}	
 }

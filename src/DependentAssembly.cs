@@ -6,7 +6,7 @@ namespace SmartAssembly
 	/// <summary>
 	/// Declare a dependent .net assembly
 	/// </summary>
-	public class DependentAssembly
+	public partial class DependentAssembly
 	{
 		/// <summary>
 		/// The XML node name in the SmartAssembly.config
@@ -108,7 +108,7 @@ namespace SmartAssembly
 			// Redirects are tested in the order they were added, and the first match wins even if
 			// a later one is narrower.
 			foreach(BindingRedirect br in _redirects)
-				if(br.HitTest(version))
+				if(br.IsOldVersionMatched(version))
 					return br;
 			return null;
 		}

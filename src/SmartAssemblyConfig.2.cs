@@ -20,6 +20,21 @@ namespace SmartAssembly
 		None = 0, Single = 1, Collection = 2, Range = 3
 	}
 	
+	/// <summary>
+	/// The kind of a bound in a binding redirect's version range, and the characters of its notation.
+	/// </summary>
+	public sealed class VersionRange
+	{
+		private VersionRange(){}
+		public static readonly VersionRange Inclusive = new VersionRange();
+		public static readonly VersionRange Exclusive = new VersionRange();
+		public const char Left_Inclusive = '[';
+		public const char Left_Exclusive = '(';
+		public const char Right_Inclusive = ']';
+		public const char Right_Exclusive = ')';
+		public const char List_Separator = ',';
+	}
+	
 	public enum ProxyMode
 	{
 		None = 0, System = 1, Custom = 2
@@ -339,7 +354,7 @@ namespace SmartAssembly
 				return;
 				
 			if(parent.Contains(br))
-				throw new Exception(StringTable.BindRediRecursed);
+				throw new Exception(InnerHelper.StringTable.BindRediRecursed);
 			parent.Add(br);
 			DependentAssembly da = this.GetDependentAssembly(br.NewIdentity);
 			if(null == da)
@@ -626,7 +641,7 @@ namespace SmartAssembly
 						cacheDir = cacheDir + InnerHelper.Hashcode2String(ver.GetHashCode()) + '\\';
 					break;
 				default:
-					throw new Exception(StringTable.InvalidCacheType);
+					throw new Exception(InnerHelper.StringTable.InvalidCacheType);
 			}
 			cacheDir = cacheDir + ai.Name + ".dll";
 			return cacheDir;

@@ -9,7 +9,7 @@ namespace SmartAssembly
 	using System.Runtime.CompilerServices;
 	using System.Diagnostics;
 
-	internal sealed class InnerHelper
+	internal sealed partial class InnerHelper
 	{
 		private InnerHelper()
         {
