@@ -136,6 +136,22 @@ namespace SmartAssembly.Tests
 			return File.ReadAllBytes(cp.OutputAssembly);
 		}
 
+		public static string Dependent(string name, string version, string href)
+		{
+			return "<dependentAssembly><assemblyIdentity name='" + name + "'/><codeBase version='" + version
+				+ "' href='" + href + "'/></dependentAssembly>";
+		}
+
+		/// <summary>
+		/// A manager read from the section and hooked to this domain, as an application does.
+		/// </summary>
+		public static SmartAssemblyManager Hooked(string inner)
+		{
+			SmartAssemblyManager mgr = SmartAssemblyConfig.Create(Section(inner));
+			mgr.CurrentDomain = AppDomain.CurrentDomain;
+			return mgr;
+		}
+
 		public static XmlNode Section(string inner)
 		{
 			XmlDocument doc = new XmlDocument();
