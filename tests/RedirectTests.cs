@@ -90,6 +90,11 @@ namespace SmartAssembly.Tests
 				Assert.Equal(cases[i, 1], br == null ? null : br.NewVersion.ToString());
 			}
 			Assert.Equal("nine.dll", da.GetExactAssemblyUri(da.GetNewestVersion()));
+			Assert.Equal("one.dll", new DependentAssembly(da.AssemblyIdentity, new Version(1, 0, 0, 0), "one.dll").GetExactAssemblyUri(new Version(1, 0, 0, 0)));
+
+			doc.LoadXml("<bindingRedirect name='Named' publicKeyToken='b77a5c561934e089' oldVersion='1.0.0.0' newVersion='2.0.0.0'/>");
+			BindingRedirect named = new BindingRedirect(doc.DocumentElement, true);
+			Assert.Equal("Named, Culture=, PublicKeyToken=b77a5c561934e089, Version=2.0.0.0", named.GetRedirectString());
 
 			AssemblyIdentity other = new AssemblyIdentity("Other", "b77a5c561934e089", null);
 			da.AddBindingRedirect(new BindingRedirect(new Version(7, 0, 0, 0), new Version(8, 0, 0, 0), other));

@@ -75,22 +75,32 @@ namespace SmartAssembly.Tests
 			{
 				MemoryStream zip = new MemoryStream();
 				using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-				using (Stream entry = archive.CreateEntry("J7Zip.dll").Open())
-				{
-					byte[] lib = Fixture.Library("J7Zip", "1.0.0.0", "zipped");
-					entry.Write(lib, 0, lib.Length);
-				}
+				foreach (string name in new[] { "J7Zip", "J7Default" })
+					using (Stream entry = archive.CreateEntry(name + ".dll").Open())
+					{
+						byte[] lib = Fixture.Library(name, "1.0.0.0", name);
+						entry.Write(lib, 0, lib.Length);
+					}
 				string href = server.Put("zips/pkg.zip", zip.ToArray());
 				string cache = Fixture.NewDir();
 				SmartAssemblyManager mgr = Fixture.Hooked(Cache(cache) + Fixture.Dependent("J7Zip", "1.0.0.0", href + "?J7Zip.dll")
 					+ Fixture.Dependent("J7NoCallback", "1.0.0.0", href + "?J7NoCallback.dll"));
-				mgr.ExtractFileInZipCallback = (zipFile, entryName, filePath) =>
+				ExtractFileInZipDelegate extract = (zipFile, entryName, filePath) =>
 				{
 					using (ZipArchive archive = ZipFile.OpenRead(zipFile))
 						archive.GetEntry(entryName).ExtractToFile(filePath, true);
 				};
-				Assert.Equal("zipped", Fixture.Hello(Fixture.Load("J7Zip", "1.0.0.0")));
+				mgr.ExtractFileInZipCallback = extract;
+				Assert.Equal("J7Zip", Fixture.Hello(Fixture.Load("J7Zip", "1.0.0.0")));
 				Assert.True(File.Exists(Path.Combine(cache, "ZipFiles", "zips", "pkg.zip")));
+
+				string packages = Fixture.NewDir();
+				SmartAssemblyManager byBase = Fixture.Hooked(Cache(Fixture.NewDir(), "packageFilePath='" + packages + "'")
+					+ "<loadLogic baseHref='" + server.BaseUri + "zips/' defaultZipFile='pkg.zip'/>");
+				byBase.ExtractFileInZipCallback = extract;
+				Assert.Equal("J7Default", Fixture.Hello(Fixture.Load("J7Default", "1.0.0.0")));
+				Assert.True(File.Exists(Path.Combine(packages, "pkg.zip")));
+				byBase.ShouldBeIgnoredCallback = ai => true;
 
 				mgr.ExtractFileInZipCallback = null;
 				Assert.True(Fixture.Mentions(Fixture.LoadFails("J7NoCallback", "1.0.0.0"), "Had not implemented ExtractFileInZip callback!"));
