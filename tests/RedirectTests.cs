@@ -18,31 +18,35 @@ namespace SmartAssembly.Tests
 			return "<bindingRedirect oldVersion='" + oldVersion + "' newVersion='" + newVersion + "'/>";
 		}
 
+		/// <summary>
+		/// Each row: an asked version and the new version its redirect gives (null: no redirect).
+		/// </summary>
+		static void AssertRedirects(DependentAssembly da, string[,] cases)
+		{
+			for (int i = 0; i < cases.GetLength(0); i++)
+			{
+				BindingRedirect br = da.GetBindingRedirect(new Version(cases[i, 0]));
+				Assert.Equal(cases[i, 1], br == null ? null : br.NewVersion.ToString());
+			}
+		}
+
 		[Fact]
 		public void RedirectedVersionIsLoadedAndEachOldVersionFormMatches()
 		{
 			using (TestServer server = new TestServer())
 			{
 				string href = server.Put("J5A.dll", Fixture.Library("J5A", "2.0.0.0", "two"));
-				SmartAssemblyManager mgr = SmartAssemblyConfig.Create(Fixture.Section(
-					"<cacheDirectory path='" + Fixture.NewDir() + "'/>" +
+				SmartAssemblyManager mgr = Fixture.Hooked("<cacheDirectory path='" + Fixture.NewDir() + "'/>" +
 					Dependent("J5A", Redirect("1.0.0.0", "2.0.0.0") + "<codeBase version='2.0.0.0' href='" + href + "'/>") +
 					Dependent("J5Forms", Redirect("1.0.0.0-1.5.0.0", "2.0.0.0") + Redirect("1.6.0.0;1.7.0.0,1.8.0.0", "3.0.0.0") +
-						Redirect("1.9.*", "4.0.0.0"))));
-				mgr.CurrentDomain = AppDomain.CurrentDomain;
+						Redirect("1.9.*", "4.0.0.0")));
 
 				Assembly a = Fixture.Load("J5A", "1.0.0.0");
 				Assert.Equal(new Version(2, 0, 0, 0), a.GetName().Version);
 
-				DependentAssembly da = mgr.GetDependentAssembly(new AssemblyIdentity("J5Forms", "", ""));
-				string[,] cases = {
+				AssertRedirects(mgr.GetDependentAssembly(new AssemblyIdentity("J5Forms", "", "")), new string[,] {
 					{ "1.0.0.0", "2.0.0.0" }, { "1.5.0.0", "2.0.0.0" }, { "1.5.0.1", null },
-					{ "1.7.0.0", "3.0.0.0" }, { "1.6.5.0", null }, { "1.9.3.7", "4.0.0.0" }, { "1.10.0.0", null } };
-				for (int i = 0; i < cases.GetLength(0); i++)
-				{
-					BindingRedirect br = da.GetBindingRedirect(new Version(cases[i, 0]));
-					Assert.Equal(cases[i, 1], br == null ? null : br.NewVersion.ToString());
-				}
+					{ "1.7.0.0", "3.0.0.0" }, { "1.6.5.0", null }, { "1.9.3.7", "4.0.0.0" }, { "1.10.0.0", null } });
 			}
 		}
 
@@ -52,12 +56,10 @@ namespace SmartAssembly.Tests
 			using (TestServer server = new TestServer())
 			{
 				string href = server.Put("ChainC.dll", Fixture.Library("ChainC", "1.0.0.0", "C"));
-				SmartAssemblyManager mgr = SmartAssemblyConfig.Create(Fixture.Section(
-					"<cacheDirectory path='" + Fixture.NewDir() + "'/>" +
+				Fixture.Hooked("<cacheDirectory path='" + Fixture.NewDir() + "'/>" +
 					Dependent("ChainA", Redirect("1.0.0.0", "ChainB, Version=1.0.0.0")) +
 					Dependent("ChainB", Redirect("1.0.0.0", "ChainC, Version=1.0.0.0")) +
-					Dependent("ChainC", "<codeBase version='1.0.0.0' href='" + href + "'/>")));
-				mgr.CurrentDomain = AppDomain.CurrentDomain;
+					Dependent("ChainC", "<codeBase version='1.0.0.0' href='" + href + "'/>"));
 				Assert.Equal("C", Fixture.Hello(Fixture.Load("ChainA", "1.0.0.0")));
 
 				ConfigurationException e = Assert.Throws<ConfigurationException>(() => SmartAssemblyConfig.Create(Fixture.Section(
@@ -79,16 +81,11 @@ namespace SmartAssembly.Tests
 				Redirect("(5.0.0.0, 5.1.0.0)", "9.0.0.5") + Redirect("6.0.0.0, 6.2.0.0, 6.4.0.0", "9.0.0.6") +
 				"</dependentAssembly>");
 			DependentAssembly da = new DependentAssembly(new AssemblyIdentity("Model", "", ""), doc.DocumentElement);
-			string[,] cases = {
+			AssertRedirects(da, new string[,] {
 				{ "1.0.0.0", "9.0.0.1" }, { "2.0.0.0", "9.0.0.2" }, { "2.1.0.0", "9.0.0.2" },
 				{ "3.0.0.0", "9.0.0.3" }, { "3.1.0.0", null }, { "4.0.0.0", null }, { "4.1.0.0", "9.0.0.4" },
 				{ "5.0.0.0", null }, { "5.0.5.0", "9.0.0.5" }, { "5.1.0.0", null },
-				{ "6.2.0.0", "9.0.0.6" }, { "6.4.0.0", "9.0.0.6" }, { "6.1.0.0", null } };
-			for (int i = 0; i < cases.GetLength(0); i++)
-			{
-				BindingRedirect br = da.GetBindingRedirect(new Version(cases[i, 0]));
-				Assert.Equal(cases[i, 1], br == null ? null : br.NewVersion.ToString());
-			}
+				{ "6.2.0.0", "9.0.0.6" }, { "6.4.0.0", "9.0.0.6" }, { "6.1.0.0", null } });
 			Assert.Equal("nine.dll", da.GetExactAssemblyUri(da.GetNewestVersion()));
 			Assert.Equal("one.dll", new DependentAssembly(da.AssemblyIdentity, new Version(1, 0, 0, 0), "one.dll").GetExactAssemblyUri(new Version(1, 0, 0, 0)));
 
