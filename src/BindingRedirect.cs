@@ -246,7 +246,7 @@ namespace SmartAssembly
 						string[] vers = oldVer.Split('.');
 						Version v1 = null;
 						Version v2 = null;
-						int max = Int16.MaxValue;
+						int max = UInt16.MaxValue;
 						switch(vers.Length)
 						{
 							case 1: // lowerBound = 0.0.0.0, upperBound = max.max.max.max

@@ -46,7 +46,7 @@ namespace SmartAssembly.Tests
 
 				AssertRedirects(mgr.GetDependentAssembly(new AssemblyIdentity("J5Forms", "", "")), new string[,] {
 					{ "1.0.0.0", "2.0.0.0" }, { "1.5.0.0", "2.0.0.0" }, { "1.5.0.1", null },
-					{ "1.7.0.0", "3.0.0.0" }, { "1.6.5.0", null }, { "1.9.3.7", "4.0.0.0" }, { "1.10.0.0", null } });
+					{ "1.7.0.0", "3.0.0.0" }, { "1.6.5.0", null }, { "1.9.3.7", "4.0.0.0" }, { "1.9.40000.0", "4.0.0.0" }, { "1.10.0.0", null } });
 			}
 		}
 
