@@ -158,11 +158,13 @@ namespace SmartAssembly
 				
 					upStream = wResp.GetResponseStream();
 					if(_buffer == null) _buffer = new byte[_bufSize];
+					System.Text.Decoder decoder = System.Text.Encoding.Default.GetDecoder();
 					while(true)
 					{
 						int offset = upStream.Read(_buffer,0,_bufSize);
 						if(offset == 0) break;
-						result = result +  System.Text.Encoding.Default.GetString( _buffer,0,offset );
+						char[] chars = new char[System.Text.Encoding.Default.GetMaxCharCount(offset)];
+						result = result + new string(chars, 0, decoder.GetChars(_buffer,0,offset,chars,0));
 					}
 					return result;
 				}
@@ -209,7 +211,12 @@ namespace SmartAssembly
 			}catch( WebException e)
 			{
 				if(e.Response != null)
-					_filesNotFound.Add(req.RequestUri.AbsoluteUri);
+				{
+					// An error to a Range request is about the range: the full download asks again.
+					if(null == req.Headers[HttpRequestHeader.Range])
+						_filesNotFound.Add(req.RequestUri.AbsoluteUri);
+					e.Response.Close();
+				}
 				else
 					_serversNotWorked.Add(req.RequestUri.Host);
 
@@ -373,7 +380,7 @@ namespace SmartAssembly
 			}
 			finally
 			{
-				if(open && fsPart != null)fsPart.Close();
+				if(open && fsPart != null){fsPart.Close(); fsPart = null;}
 			}
 
 			return fsPart;

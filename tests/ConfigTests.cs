@@ -43,13 +43,17 @@ namespace SmartAssembly.Tests
 		{
 			string dir = Fixture.NewDir();
 			string saved = Path.Combine(dir, "saved.config");
-			string real = Fixture.Section("<cacheDirectory path='" + dir + "\\remote'/>").OuterXml;
+			// The name's last character takes two bytes, the 4096th and the 4097th: a read ends between them.
+			string real = "<smartAssemblyConfiguration><cacheDirectory path='" + dir + "\\remote'/><dependentAssembly><assemblyIdentity name='";
+			real += new string('x', 4095 - Encoding.UTF8.GetByteCount(real)) + "\u00e9'/></dependentAssembly></smartAssemblyConfiguration>";
 			using (TestServer server = new TestServer())
 			{
+				server.ChunkDelay = 50;
 				string href = server.Put("smart.config", Encoding.UTF8.GetBytes(real));
 				SmartAssemblyManager direct = (SmartAssemblyManager)new SmartAssemblyConfig().Create(null, null,
 					Fixture.Section("<smartConfig href='" + href + "'/>"));
 				Assert.Equal(dir + "\\remote\\", direct.CacheDirectory);
+				Assert.EndsWith("x\u00e9", direct.Assemblies[0].AssemblyIdentity.Name);
 
 				new SmartAssemblyConfig().Create(null, null, Fixture.Section("<smartConfig href='" + href + "' filePath='" + saved + "'/>"));
 				Assert.Equal(real, File.ReadAllText(saved));

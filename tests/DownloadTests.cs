@@ -30,10 +30,13 @@ namespace SmartAssembly.Tests
 					+ Fixture.Dependent("J10Gone", "1.0.0.0", server.BaseUri + "gone.dll")
 					+ Fixture.Dependent("J10GoneAgain", "1.0.0.0", server.BaseUri + "gone.dll")
 					+ Fixture.Dependent("J10Dead", "1.0.0.0", dead)
-					+ Fixture.Dependent("J10Late", "1.0.0.0", server.Put("late.dll", lib));
+					+ Fixture.Dependent("J10Late", "1.0.0.0", server.Put("late.dll", lib))
+					+ Fixture.Dependent("J10Shrunk", "1.0.0.0", server.Put("J10Shrunk.dll", Big("J10Shrunk")));
 				SmartAssemblyManager first = Fixture.Hooked(section);
 				first.CustomDownloading += (s, e) => e.Cancel = e.Current >= 16384;
 				Fixture.LoadFails("J10Resume", "1.0.0.0");
+				Fixture.LoadFails("J10Shrunk", "1.0.0.0");
+				server.Put("J10Shrunk.dll", Fixture.Library("J10Shrunk", "1.0.0.0", "small"));
 				string par = Path.Combine(cache, "J10Resume.dll.par");
 				long stoppedAt = new FileInfo(par).Length - 512;
 				Assert.True(stoppedAt >= 16384 && stoppedAt < lib.Length);
@@ -46,6 +49,8 @@ namespace SmartAssembly.Tests
 				HttpListenerRequest resumed = server.Requests.Last();
 				Assert.Equal("bytes=" + stoppedAt + "-", resumed.Headers["Range"]);
 				Assert.Equal("SA-Test", resumed.UserAgent);
+				// The server now has fewer bytes than the partial file: its 416 restarts the download.
+				Assert.Equal("small", Fixture.Hello(Fixture.Load("J10Shrunk", "1.0.0.0")));
 
 				Fixture.LoadFails("J10Gone", "1.0.0.0");
 				Assert.True(Fixture.Mentions(Fixture.LoadFails("J10GoneAgain", "1.0.0.0"), "did not work before"));

@@ -17,7 +17,7 @@ namespace SmartAssembly.Tests
 {
 	/// <summary>
 	/// A small HTTP server on 127.0.0.1 that sends Last-Modified and Content-Length, answers
-	/// "Range: bytes=N-" with 206 and a missing path with 404, and logs each request.
+	/// "Range: bytes=N-" with 206 (416 past the end) and a missing path with 404, and logs each request.
 	/// </summary>
 	public sealed class TestServer : IDisposable
 	{
@@ -86,6 +86,12 @@ namespace SmartAssembly.Tests
 				if (range != null)
 				{
 					from = int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
+					if (from >= data.Length)
+					{
+						resp.StatusCode = 416;
+						resp.Close();
+						return;
+					}
 					resp.StatusCode = 206;
 					resp.AddHeader("Content-Range", "bytes " + from + "-" + (data.Length - 1) + "/" + data.Length);
 				}
