@@ -165,7 +165,7 @@ namespace SmartAssembly
 			{
 				rtnValue = this.Culture.Equals(ai.Culture);
 				if(!rtnValue)
-					rtnValue = this.Culture.IsNeutralCulture;
+					rtnValue = (this.Culture.Name.Length == 0);
 			}
 			if(rtnValue)
 			{

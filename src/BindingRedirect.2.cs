@@ -73,7 +73,7 @@ namespace SmartAssembly
 		/// <returns>true: equalled; otherwise: not equalled.</returns>
 		public override bool Equals(object obj)
 		{
-			if(null == obj)
+			if(!(obj is BindingRedirect))
 				return false;
 			
 			BindingRedirect obj2 = obj as BindingRedirect;

@@ -191,14 +191,14 @@ namespace SmartAssembly
 			atb = node.Attributes["oldVersion"];
 			if (null == atb )
 				throw new Exception(string.Format("Missing attribute ({0}) in the following XmlNode:\r\n{1}", 
-					"oldVersion", node));
+					"oldVersion", node.OuterXml));
 			string oldVer = atb.Value;
 
 			// get attribute "newVersion", must exist
 			atb = node.Attributes["newVersion"];
 			if (null == atb )
 				throw new Exception(string.Format("Missing attribute ({0}) in the following XmlNode:\r\n{1}", 
-					"newVersion", node));
+					"newVersion", node.OuterXml));
 			string newVer = atb.Value;
 
 			// translate oldVersion into vers
@@ -229,13 +229,13 @@ namespace SmartAssembly
 						string[] vers = oldVer.Split('-');
 						if(vers.Length != 2)
 							throw new Exception(string.Format("There're invalid version ({0}) in the following XmlNode:\r\n{1}",
-								oldVer, node));
+								oldVer, node.OuterXml));
 						Version v1 = new Version(vers[0].Trim());
 						Version v2 = new Version(vers[1].Trim());
 						// Equal bounds are allowed and give a range that holds one version.
 						if(v1 > v2)
 							throw new Exception(string.Format("There're invalid version ({0}) in the following XmlNode:\r\n{1}", 
-								oldVer, node));
+								oldVer, node.OuterXml));
 						brt._oldVers.Add(v1);
 						brt._oldVers.Add(v2);
 						#endregion
@@ -254,14 +254,14 @@ namespace SmartAssembly
 								// rejected.
 								if(vers[0] != "*")
 									throw new Exception(string.Format("There're invalid version ({0}) in the following XmlNode:\r\n{1}", 
-										oldVer, node));
+										oldVer, node.OuterXml));
 								v1 = new Version(0, 0, 0, 0);
 								v2 = new Version(max, max, max, max);
 								break;
 							case 2:// lowerBound = #.0.0.0, upperBound = #.max.max.max
 								if(vers[1] != "*")
 									throw new Exception(string.Format("There're invalid version ({0}) in the following XmlNode:\r\n{1}", 
-										oldVer, node));
+										oldVer, node.OuterXml));
 								int i2 = int.Parse(vers[0]);
 								v1 = new Version(i2, 0, 0, 0);
 								v2 = new Version(i2, max, max, max);
@@ -269,7 +269,7 @@ namespace SmartAssembly
 							case 3:// lowerBound = #.#.0.0, upperBound = #.#.max.max
 								if(vers[2] != "*")
 									throw new Exception(string.Format("There're invalid version ({0}) in the following XmlNode:\r\n{1}", 
-										oldVer, node));
+										oldVer, node.OuterXml));
 								int i31 = int.Parse(vers[0]);
 								int i32 = int.Parse(vers[1]);
 								v1 = new Version(i31, i32, 0, 0);
@@ -278,7 +278,7 @@ namespace SmartAssembly
 							case 4:// lowerBound = #.#.#.0, upperBound = #.#.#.max
 								if(vers[3] != "*")
 									throw new Exception(string.Format("There're invalid version ({0}) in the following XmlNode:\r\n{1}", 
-										oldVer, node));
+										oldVer, node.OuterXml));
 								int i41 = int.Parse(vers[0]);
 								int i42 = int.Parse(vers[1]);
 								int i43 = int.Parse(vers[2]);
@@ -287,7 +287,7 @@ namespace SmartAssembly
 								break;
 							default:
 								throw new Exception(string.Format("There're invalid version ({0}) in the following XmlNode:\r\n{1}", 
-									oldVer, node));
+									oldVer, node.OuterXml));
 						}
 
 						brt = new BindingRedirect(VersionType.Range);
@@ -309,7 +309,7 @@ namespace SmartAssembly
 				{
 					Trace.WriteLine(e.ToString());
 					throw new Exception(string.Format("There're invalid version ({0}) in the following XmlNode:\r\n{1}", 
-						oldVer, node));
+						oldVer, node.OuterXml));
 				}
 			}
 			else
@@ -343,7 +343,7 @@ namespace SmartAssembly
 					{
 						Trace.WriteLine(e.ToString());
 						throw new Exception(string.Format("There're invalid version ({0}) in the following XmlNode:\r\n{1}", 
-							newVer, node));
+							newVer, node.OuterXml));
 					}
 				}
 			}

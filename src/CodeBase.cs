@@ -90,7 +90,7 @@ namespace SmartAssembly
 			atb = node.Attributes["href"];
 			if (null == atb )
 				throw new Exception(string.Format("Missing attribute ({0}) in the following XmlNode:\r\n{1}", 
-					"href", node));
+					"href", node.OuterXml));
 			string href = atb.Value;
 
 			// craete an instance of CodeBase

@@ -11,13 +11,15 @@ namespace SmartAssembly
 			if(null == id)
 				throw new ArgumentNullException("id", InnerHelper.StringTable.InvalidArgument);
 			if((null == xndepa) || (!xndepa.Name.Equals("dependentAssembly", StringComparison.InvariantCultureIgnoreCase)))
-				throw new ArgumentException("xndepa", InnerHelper.StringTable.InvalidNode);
+				throw new ArgumentException(InnerHelper.StringTable.InvalidNode, "xndepa");
 				
 			this._identity = id;
 			InnerConstructor();
 			XmlNodeList xnl = xndepa.ChildNodes;
 			foreach(XmlNode node in xnl)
 			{
+				if((XmlNodeType.Element != node.NodeType) || (AssemblyIdentity.XmlNodeName == node.Name))
+					continue;
 				if(String.Compare("codeBase", node.Name, true) != 0)
 					this.SetBindingRedirects(node);
 				else
@@ -83,7 +85,7 @@ namespace SmartAssembly
 		private void SetBindingRedirects(XmlNode xndi)
 		{
 			if("bindingRedirect" != xndi.Name)
-				throw new ArgumentException("xndi", InnerHelper.StringTable.InvalidNode);
+				throw new ArgumentException(InnerHelper.StringTable.InvalidNode, "xndi");
 			if(null == xndi)
 				return;
 			this._redirects.Add(new BindingRedirect(xndi, false));

@@ -74,7 +74,7 @@ namespace SmartAssembly.Tests
 		public void TwoFileModelMatchesEachIntervalNotation()
 		{
 			XmlDocument doc = new XmlDocument();
-			doc.LoadXml("<dependentAssembly>" +
+			doc.LoadXml("<dependentAssembly><assemblyIdentity name='Model'/><!-- the usual identity and a comment -->" +
 				"<codeBase version='1.0.0.0' href='one.dll'/><codeBase version='9.0.0.0' href='nine.dll'/>" +
 				Redirect("1.0.0.0", "9.0.0.1") + Redirect("[2.0.0.0, 2.1.0.0]", "9.0.0.2") +
 				Redirect("[3.0.0.0, 3.1.0.0)", "9.0.0.3") + Redirect("(4.0.0.0, 4.1.0.0]", "9.0.0.4") +

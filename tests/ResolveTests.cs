@@ -51,6 +51,16 @@ namespace SmartAssembly.Tests
 		}
 
 		[Fact]
+		public void SmartMatchTakesAnIdentityWithoutCultureOrTokenAsAny()
+		{
+			SmartAssemblyManager mgr = SmartAssemblyConfig.Create(Fixture.Section(Cache(Fixture.NewDir())
+				+ "<dependentAssembly><assemblyIdentity name='Any'/></dependentAssembly>"
+				+ "<dependentAssembly><assemblyIdentity name='English' culture='en'/></dependentAssembly>"));
+			Assert.NotNull(mgr.GetDependentAssembly(new AssemblyIdentity("Any", "b77a5c561934e089", "de")));
+			Assert.Null(mgr.GetDependentAssembly(new AssemblyIdentity("English", "", "fr")));
+		}
+
+		[Fact]
 		public void BaseHrefFetchesUnnamedAssembliesAndSkipsSatellitesOrWhatTheCallbackSays()
 		{
 			using (TestServer server = new TestServer())
