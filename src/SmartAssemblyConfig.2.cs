@@ -395,7 +395,7 @@ namespace SmartAssembly
 			}
 			finally
 			{
-				this._processedAsms.Add(key, a);
+				this._processedAsms[key] = a;
 				Cursor.Current = old;
 			}
 			
@@ -466,7 +466,7 @@ namespace SmartAssembly
 			}
 			finally
 			{
-				this._loadedAsms.Add(key2, a);
+				this._loadedAsms[key2] = a;
 			}		
 			
 			return a;
@@ -529,8 +529,8 @@ namespace SmartAssembly
 						int lenth = (int)fs.Length;
 						byte[] ba = new byte[lenth];
 						fs.Read(ba, 0, lenth);
-						ret= Assembly.Load(ba);
 						fs.Close();
+						ret= Assembly.Load(ba);
 						break;
 					case AssemblyLoadMethod.Directly:
 					case AssemblyLoadMethod.ShadowCopy:
@@ -609,7 +609,7 @@ namespace SmartAssembly
 		
 		private void InnerSetCacheDir(string path, ref string cacheDir)
 		{
-			if(null == path) 
+			if((null == path) || (0 == GetPathWithEnvVar(path).Length))
 				cacheDir = string.Empty;
 			else
 			{
@@ -734,7 +734,7 @@ namespace SmartAssembly
 			
 			foreach(string pat in ht.Keys)
 				path = path.Replace(pat, ht[pat].ToString());
-			return path.Replace("\\\\", "\\");
+			return (path.StartsWith("\\\\") ? "\\" : "") + path.Replace("\\\\", "\\");
 		}
 
 		private SmartAssemblyEventArgs GenerateSmartAssemblyEventArgs(string asmString)
