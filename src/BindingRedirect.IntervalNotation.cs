@@ -76,17 +76,17 @@ namespace SmartAssembly
 			if(!(obj is BindingRedirect))
 				return false;
 			
-			BindingRedirect obj2 = obj as BindingRedirect;
-			if((this.OldVersionBeginning != obj2.OldVersionBeginning) || (this.OldVersionEnding != obj2.OldVersionEnding))
+			BindingRedirect other = obj as BindingRedirect;
+			if((this.OldVersionBeginning != other.OldVersionBeginning) || (this.OldVersionEnding != other.OldVersionEnding))
 				return false;
-			if((this._newVer != obj2._newVer) || (this._newAI != obj2._newAI))
+			if((this._newVer != other._newVer) || (this._newAI != other._newAI))
 				return false;
 			
-			string my = (null == _name) ? string.Empty : _name;
-			string my2 = (null == _pubKeyToken) ? string.Empty : _pubKeyToken;
-			string ot = (null == obj2._name) ? string.Empty : obj2._name;
-			string ot2 = (null == obj2._pubKeyToken) ? string.Empty : obj2._pubKeyToken;
-			return ( (my == ot) && (my2 == ot2) );
+			string name = (null == _name) ? string.Empty : _name;
+			string token = (null == _pubKeyToken) ? string.Empty : _pubKeyToken;
+			string otherName = (null == other._name) ? string.Empty : other._name;
+			string otherToken = (null == other._pubKeyToken) ? string.Empty : other._pubKeyToken;
+			return ( (name == otherName) && (token == otherToken) );
 		}
 		
 		/// <summary>
@@ -206,12 +206,12 @@ namespace SmartAssembly
 			get { return this._newVerType; }
 		}
 		
-		private void CheckXmlAttribute(XmlNode ownerNode, ref XmlAttributeCollection xac, ref string asmString2)
+		private void CheckXmlAttribute(XmlNode ownerNode, ref XmlAttributeCollection xac, ref string attribute)
 		{
-			XmlAttribute xa = xac.GetNamedItem(asmString2) as XmlAttribute;
+			XmlAttribute xa = xac.GetNamedItem(attribute) as XmlAttribute;
 			if(null == xa)
-				throw new ArgumentException(String.Format(InnerHelper.StringTable.XN_MissAttribute, asmString2, ownerNode.OuterXml));
-			asmString2 = xa.Value;
+				throw new ArgumentException(String.Format(InnerHelper.StringTable.XN_MissAttribute, attribute, ownerNode.OuterXml));
+			attribute = xa.Value;
 		}
 		
 		private Version CheckVersionValue(out VersionType vt, ref XmlAttributeCollection xac, ref string verString)
@@ -223,8 +223,7 @@ namespace SmartAssembly
 			verString = xa.Value;
 			if(null == verString)
 				throw new ArgumentNullException("verString");
-			Version newVersion;
-			VersionType newVerType;
+			Version firstVersion;
 			char[] sep_bnd1 = new char[3]{','//, List
 				, VersionRange.Right_Inclusive
 				, VersionRange.Right_Exclusive};
@@ -237,7 +236,7 @@ namespace SmartAssembly
 				if(3 != verArray.Length)
 					throw new ArgumentException(String.Format(InnerHelper.StringTable.XN_InvalidVersion, verString, xa.OwnerElement.OuterXml));
 				
-				newVersion = new Version(verArray[0].Trim());
+				firstVersion = new Version(verArray[0].Trim());
 				vt = VersionType.Range;
 				this._oldBound1Type = VersionRange.Exclusive;
 				
@@ -248,7 +247,7 @@ namespace SmartAssembly
 					throw new ArgumentException(String.Format(InnerHelper.StringTable.XN_InvalidVersion, verString, xa.OwnerElement.OuterXml));
 				}
 				
-				this._oldVers = new System.Collections.ArrayList(new Version[]{newVersion, new Version(verArray[1].Trim())});
+				this._oldVers = new System.Collections.ArrayList(new Version[]{firstVersion, new Version(verArray[1].Trim())});
 				char b2 = verString[verString.Length - 1];
 				this._oldBound2Type = VersionRange.Exclusive;
 				if(VersionRange.Right_Inclusive == b2){
@@ -257,7 +256,7 @@ namespace SmartAssembly
 				else if(VersionRange.Right_Exclusive != b2){
 					throw new ArgumentException(String.Format(InnerHelper.StringTable.XN_InvalidVersion, verString, xa.OwnerElement.OuterXml));
 				}
-				return newVersion;
+				return firstVersion;
 			}
 			
 			verArray = verString.Split(sep_bnd1);
@@ -267,7 +266,7 @@ namespace SmartAssembly
 				if(verArray.Length < 2)
 					throw new ArgumentException(String.Format(InnerHelper.StringTable.XN_InvalidVersion, verString, xa.OwnerElement.OuterXml));
 					
-				newVersion = new Version(verArray[0].Trim());
+				firstVersion = new Version(verArray[0].Trim());
 				vt = VersionType.Collection;
 				this._oldBound1Type = VersionRange.Exclusive;
 				this._oldVers = new System.Collections.ArrayList();
@@ -281,10 +280,10 @@ namespace SmartAssembly
 			}
 			else
 			{ // parse "Single"
-				newVersion = new Version(verString.Trim());
+				firstVersion = new Version(verString.Trim());
 				vt = VersionType.Single;
 			}
-			return newVersion;
+			return firstVersion;
 		}
 		
 		private string _name = null;

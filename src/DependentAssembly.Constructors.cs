@@ -15,8 +15,7 @@ namespace SmartAssembly
 				
 			this._identity = id;
 			InnerConstructor();
-			XmlNodeList xnl = xndepa.ChildNodes;
-			foreach(XmlNode node in xnl)
+			foreach(XmlNode node in xndepa.ChildNodes)
 			{
 				if((XmlNodeType.Element != node.NodeType) || (AssemblyIdentity.XmlNodeName == node.Name))
 					continue;
@@ -53,10 +52,10 @@ namespace SmartAssembly
                 int idx;
                 for (idx = 0; idx < count; idx++)
                 {
-                    CodeBase vc = (CodeBase)this._codeBases[idx];
-                    if (ver.Equals(vc.Version))
+                    CodeBase cb = (CodeBase)this._codeBases[idx];
+                    if (ver.Equals(cb.Version))
                         return;
-                    if (ver.CompareTo(vc.Version) < 0)
+                    if (ver.CompareTo(cb.Version) < 0)
                         break;
                 }
                 _codeBases.Insert(idx, new CodeBase(ver, uri));

@@ -161,10 +161,10 @@ namespace SmartAssembly
 					System.Text.Decoder decoder = System.Text.Encoding.Default.GetDecoder();
 					while(true)
 					{
-						int offset = upStream.Read(_buffer,0,_bufSize);
-						if(offset == 0) break;
-						char[] chars = new char[System.Text.Encoding.Default.GetMaxCharCount(offset)];
-						result = result + new string(chars, 0, decoder.GetChars(_buffer,0,offset,chars,0));
+						int nRead = upStream.Read(_buffer,0,_bufSize);
+						if(nRead == 0) break;
+						char[] chars = new char[System.Text.Encoding.Default.GetMaxCharCount(nRead)];
+						result = result + new string(chars, 0, decoder.GetChars(_buffer,0,nRead,chars,0));
 					}
 					return result;
 				}
@@ -233,8 +233,8 @@ namespace SmartAssembly
 			{
 				int offSet = 0;
 				InnerHelper.TraceLine("Partial file exists, trying to load it...");
-				FileStream wp = InnerReadPartialFile( ref offSet );
-				if(wp != null && offSet > 0)
+				FileStream fsPart = InnerReadPartialFile( ref offSet );
+				if(fsPart != null && offSet > 0)
 				{
 					HttpWebRequest req = null;
 					HttpWebResponse wResp =null;
@@ -247,7 +247,7 @@ namespace SmartAssembly
 
 						if( wResp.LastModified == _partHeadInfo.Time && ( wResp.ContentLength+offSet == (long)_partHeadInfo.Length) )
 						{
-							InnerReallyDownload(wResp,wp,fileName);
+							InnerReallyDownload(wResp,fsPart,fileName);
 							return;
 						}
 					}
@@ -262,7 +262,7 @@ namespace SmartAssembly
 						if(req != null)
 							req.Abort();
 
-						wp.Close();
+						fsPart.Close();
 					}
 				}
 			}
@@ -389,7 +389,7 @@ namespace SmartAssembly
 		private bool NeedDownload(string fileName,PartialFileHeadInfo phi )
 		{
 			DateTime dt = phi.Time;
-			int offset = (int)phi.Length;
+			int length = (int)phi.Length;
 
 			FileInfo fileInfo = new FileInfo( fileName );
 			bool localOK = fileInfo.Exists;
@@ -397,7 +397,7 @@ namespace SmartAssembly
 			// Time
 			if(localOK)localOK = _downNewerOnly? (fileInfo.LastWriteTime >= dt): fileInfo.LastWriteTime.Equals(dt); 
 			
-			if(localOK)localOK = fileInfo.Length == offset;
+			if(localOK)localOK = fileInfo.Length == length;
 
 			if(localOK)
 			{
@@ -416,9 +416,9 @@ namespace SmartAssembly
 			int finalLength = (int) _partHeadInfo.Length ;
 
 			int offset = finalLength - len;
-			int percent = offset;
+			int current = offset;
 #if DEBUG
-			System.Diagnostics.Debug.Assert( percent >= 0);
+			System.Diagnostics.Debug.Assert( current >= 0);
 #endif
 			bool needShow = ( len > _bufSize * _lestStepsToShowProgress);
 
@@ -440,10 +440,10 @@ namespace SmartAssembly
 					if(nRead == 0) break;
 
 					stream.Write(_buffer,0,nRead);
-					percent+=nRead;
+					current+=nRead;
 					if(needShow)
 					{
-						DownloadProgressEventArgs de = new DownloadProgressEventArgs(_sa,percent,finalLength);
+						DownloadProgressEventArgs de = new DownloadProgressEventArgs(_sa,current,finalLength);
 						OnDownloading(de);
 
 						if(de.Cancel)

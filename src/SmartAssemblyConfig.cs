@@ -86,7 +86,7 @@ namespace SmartAssembly
 			return sRet;
 		}
 
-		internal static string ChageFileExt(string fileName, string ext)
+		internal static string ChangeFileExt(string fileName, string ext)
 		{
 			// get file path and name without extension
 			string sRet = fileName;
@@ -185,8 +185,7 @@ namespace SmartAssembly
 
 		public static SmartAssemblyManager Create(XmlNode section)
 		{
-			SmartAssemblyConfig mgr = new SmartAssemblyConfig();
-			return mgr.InnerCreate(section);
+			return new SmartAssemblyConfig().InnerCreate(section);
 		}
 
 		SmartAssemblyManager InnerCreate(XmlNode section)

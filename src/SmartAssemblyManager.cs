@@ -526,9 +526,9 @@ namespace SmartAssembly
 				{
 					case AssemblyLoadMethod.ViaMemoryStream:
 						FileStream fs = fi.OpenRead();
-						int lenth = (int)fs.Length;
-						byte[] ba = new byte[lenth];
-						fs.Read(ba, 0, lenth);
+						int length = (int)fs.Length;
+						byte[] ba = new byte[length];
+						fs.Read(ba, 0, length);
 						fs.Close();
 						ret= Assembly.Load(ba);
 						break;
@@ -710,9 +710,9 @@ namespace SmartAssembly
 			for(int i=0; i<mc.Count; i++)
 			{
 				string pat = mc[i].Value;
-				string ept = pat.Substring(1, pat.Length - 2);
+				string varName = pat.Substring(1, pat.Length - 2);
 				string val = "";
-				switch(ept)
+				switch(varName)
 				{
 					case ConfigPatternAppBaseDir:
 						val = AppDomain.CurrentDomain.BaseDirectory;
@@ -724,7 +724,7 @@ namespace SmartAssembly
 						val = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 						break;
 					default:
-						val = Environment.GetEnvironmentVariable(ept);
+						val = Environment.GetEnvironmentVariable(varName);
 						break;
 				}
 				if(null == val)
@@ -825,7 +825,7 @@ namespace SmartAssembly
 
 		private string GetSymbolsFileUri(string fileName)
 		{
-			return InnerHelper.ChageFileExt(fileName, _symFileExt);
+			return InnerHelper.ChangeFileExt(fileName, _symFileExt);
 		}
 		
 		private bool IsLocalFileMatched(SmartAssemblyEventArgs sa)
