@@ -26,7 +26,7 @@ namespace SmartAssembly
 		private string _partialFileExt =".par";
 		public readonly byte[] PartialFileHeader = new byte[]{(byte)'P',(byte)'F'};
 
-		private int _timeout = -1;
+		private int _timeout = SmartAssemblyManager.DefaultHttpRequestTimeout;
 		/// <summary>
 		/// In milliseconds. -1 for infinite wait..
 		/// </summary>
@@ -37,7 +37,7 @@ namespace SmartAssembly
 		}
 
 
-		private int _lestStepsToShowProgress = 10;
+		private int _lestStepsToShowProgress = SmartAssemblyManager.DefaultLestStepsToShowProgress;
 		public int LestStepsToShowProgress {
 			get {return _lestStepsToShowProgress;}
 			set {_lestStepsToShowProgress=value;}
@@ -59,7 +59,7 @@ namespace SmartAssembly
 		}
 
 
-		private int _bufSize = 4096;
+		private int _bufSize = SmartAssemblyManager.DefaultDownloadBufferSize;
 		/// <summary>
 		/// In bytes
 		/// </summary>
@@ -245,7 +245,7 @@ namespace SmartAssembly
 
 						wResp = InnerGetResponse(req);
 
-						if( wResp.LastModified == _partHeadInfo.Time && ( wResp.ContentLength+offSet == (long)_partHeadInfo.Length) )
+						if( wResp.LastModified == _partHeadInfo.Time && ( wResp.ContentLength+offSet == _partHeadInfo.Length) )
 						{
 							InnerReallyDownload(wResp,fsPart,fileName);
 							return;
@@ -317,14 +317,14 @@ namespace SmartAssembly
 			foreach(byte h in PartialFileHeader)
 				fsPart.WriteByte(h);
 
-			MemoryStream ms = new MemoryStream(512);
+			MemoryStream ms = new MemoryStream((int)PartialFileHeadInfo.Size);
 
 			BinaryWriter bw = new BinaryWriter(ms);
 			bw.Write(phi.Length);
 			bw.Write(phi.Time.ToBinary());
 			bw.Flush();
 
-			int len = 512 - (int)ms.Length - PartialFileHeader.Length;
+			int len = (int)PartialFileHeadInfo.Size - (int)ms.Length - PartialFileHeader.Length;
 			if(len<0) throw new System.Exception("The PartialFileHeadInfo.Size is too small!");
 
 			byte[] wt = new byte[len];

@@ -386,14 +386,14 @@ namespace SmartAssembly
 			XmlAttribute attr = null;
 
 			attr = node.Attributes["bufferSize"];
-			_sam.DownloadBufferSize = (attr==null || attr.Value.Length==0) ? 4096 : int.Parse(attr.Value);
+			_sam.DownloadBufferSize = (attr==null || attr.Value.Length==0) ? SmartAssemblyManager.DefaultDownloadBufferSize : int.Parse(attr.Value);
 			attr = node.Attributes["agentName"];
 			_sam.HttpRequestAgentName = (attr==null) ? string.Empty : attr.Value;
 			attr = node.Attributes["timeout"];
-			_sam.HttpRequestTimeout = (attr==null || attr.Value.Length==0) ? -1 : int.Parse(attr.Value);
+			_sam.HttpRequestTimeout = (attr==null || attr.Value.Length==0) ? SmartAssemblyManager.DefaultHttpRequestTimeout : int.Parse(attr.Value);
 			
 			attr = node.Attributes["lestStepsToShowProgress"];
-            _sam.LestStepsToShowProgress = (attr == null || attr.Value.Length == 0) ? 10 : int.Parse(attr.Value);
+            _sam.LestStepsToShowProgress = (attr == null || attr.Value.Length == 0) ? SmartAssemblyManager.DefaultLestStepsToShowProgress : int.Parse(attr.Value);
             
 			attr = node.Attributes["proxyMode"];
             _sam.ProxyMode = (attr == null || attr.Value.Length == 0) ? ProxyMode.None : (ProxyMode)Enum.Parse(typeof(ProxyMode), attr.Value);
