@@ -35,16 +35,16 @@ namespace SmartAssembly.Tests
 		{
 			using (TestServer server = new TestServer())
 			{
-				string href = server.Put("J5A.dll", Fixture.Library("J5A", "2.0.0.0", "two"));
+				string href = server.Put("Redirected.dll", Fixture.Library("Redirected", "2.0.0.0", "two"));
 				SmartAssemblyManager mgr = Fixture.Hooked("<cacheDirectory path='" + Fixture.NewDir() + "'/>" +
-					Dependent("J5A", Redirect("1.0.0.0", "2.0.0.0") + "<codeBase version='2.0.0.0' href='" + href + "'/>") +
-					Dependent("J5Forms", Redirect("1.0.0.0-1.5.0.0", "2.0.0.0") + Redirect("1.6.0.0;1.7.0.0,1.8.0.0", "3.0.0.0") +
+					Dependent("Redirected", Redirect("1.0.0.0", "2.0.0.0") + "<codeBase version='2.0.0.0' href='" + href + "'/>") +
+					Dependent("OldVersionForms", Redirect("1.0.0.0-1.5.0.0", "2.0.0.0") + Redirect("1.6.0.0;1.7.0.0,1.8.0.0", "3.0.0.0") +
 						Redirect("1.9.*", "4.0.0.0")));
 
-				Assembly a = Fixture.Load("J5A", "1.0.0.0");
+				Assembly a = Fixture.Load("Redirected", "1.0.0.0");
 				Assert.Equal(new Version(2, 0, 0, 0), a.GetName().Version);
 
-				AssertRedirects(mgr.GetDependentAssembly(new AssemblyIdentity("J5Forms", "", "")), new string[,] {
+				AssertRedirects(mgr.GetDependentAssembly(new AssemblyIdentity("OldVersionForms", "", "")), new string[,] {
 					{ "1.0.0.0", "2.0.0.0" }, { "1.5.0.0", "2.0.0.0" }, { "1.5.0.1", null },
 					{ "1.7.0.0", "3.0.0.0" }, { "1.6.5.0", null }, { "1.9.3.7", "4.0.0.0" }, { "1.9.40000.0", "4.0.0.0" }, { "1.10.0.0", null } });
 			}
@@ -71,7 +71,7 @@ namespace SmartAssembly.Tests
 		}
 
 		[Fact]
-		public void TwoFileModelMatchesEachIntervalNotation()
+		public void ModelBuiltFromNodesAndVersionsMatchesEachIntervalNotation()
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml("<dependentAssembly><assemblyIdentity name='Model'/><!-- the usual identity and a comment -->" +

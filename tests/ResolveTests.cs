@@ -18,17 +18,17 @@ namespace SmartAssembly.Tests
 		{
 			using (TestServer server = new TestServer())
 			{
-				string href = server.Put("lib/J1Lib.dll", Fixture.Library("J1Lib", "1.0.0.0", "one"));
+				string href = server.Put("lib/OnDemand.dll", Fixture.Library("OnDemand", "1.0.0.0", "one"));
 				string cache = Fixture.NewDir();
 				object mgr = new SmartAssemblyConfig().Create(null, null, Fixture.Section(
-					Cache(cache) + Fixture.Dependent("J1Lib", "1.0.0.0", href)));
+					Cache(cache) + Fixture.Dependent("OnDemand", "1.0.0.0", href)));
 				Assert.Same(SmartAssemblyManager.CurrentManager, mgr);
 
-				Assembly a = Fixture.Load("J1Lib", "1.0.0.0");
+				Assembly a = Fixture.Load("OnDemand", "1.0.0.0");
 				Assert.Equal("one", Fixture.Hello(a));
-				Assert.True(File.Exists(Path.Combine(cache, "J1Lib.dll")));
-				Assert.Same(a, Fixture.Load("J1Lib", "1.0.0.0"));
-				Assert.Equal(1, server.Count("lib/J1Lib.dll"));
+				Assert.True(File.Exists(Path.Combine(cache, "OnDemand.dll")));
+				Assert.Same(a, Fixture.Load("OnDemand", "1.0.0.0"));
+				Assert.Equal(1, server.Count("lib/OnDemand.dll"));
 			}
 		}
 
@@ -37,15 +37,15 @@ namespace SmartAssembly.Tests
 		{
 			using (TestServer server = new TestServer())
 			{
-				string href = server.Put("J4New.dll", Fixture.Library("J4New", "2.0.0.0", "new"));
+				string href = server.Put("Newest.dll", Fixture.Library("Newest", "2.0.0.0", "new"));
 				Fixture.Hooked(Cache(Fixture.NewDir()) +
-					"<dependentAssembly><assemblyIdentity name='J4New'/><codeBase version='1.0.0.0' href='" + server.BaseUri + "old.dll'/>" +
+					"<dependentAssembly><assemblyIdentity name='Newest'/><codeBase version='1.0.0.0' href='" + server.BaseUri + "old.dll'/>" +
 					"<codeBase version='2.0.0.0' href='" + href + "'/></dependentAssembly>");
-				Assert.Equal("new", Fixture.Hello(Fixture.Load("J4New", "1.5.0.0")));
+				Assert.Equal("new", Fixture.Hello(Fixture.Load("Newest", "1.5.0.0")));
 
 				Fixture.Hooked(Cache(Fixture.NewDir()) + "<loadLogic tryLatestVersionWhileNotMatch='false'/>" +
-					Fixture.Dependent("J4Exact", "2.0.0.0", server.BaseUri + "J4Exact.dll"));
-				Fixture.LoadFails("J4Exact", "1.5.0.0");
+					Fixture.Dependent("ExactOnly", "2.0.0.0", server.BaseUri + "ExactOnly.dll"));
+				Fixture.LoadFails("ExactOnly", "1.5.0.0");
 				Assert.Equal(1, server.Requests.Count);
 			}
 		}
@@ -65,15 +65,15 @@ namespace SmartAssembly.Tests
 		{
 			using (TestServer server = new TestServer())
 			{
-				server.Put("pkgs/J6Base.dll", Fixture.Library("J6Base", "1.0.0.0", "base"));
+				server.Put("pkgs/FromBaseHref.dll", Fixture.Library("FromBaseHref", "1.0.0.0", "base"));
 				string cache = Fixture.NewDir();
 				SmartAssemblyManager mgr = Fixture.Hooked(Cache(cache) + "<loadLogic baseHref='" + server.BaseUri + "pkgs/'/>");
-				Assert.Equal("base", Fixture.Hello(Fixture.Load("J6Base", "1.0.0.0")));
-				Assert.True(File.Exists(Path.Combine(cache, "J6Base.dll")));
+				Assert.Equal("base", Fixture.Hello(Fixture.Load("FromBaseHref", "1.0.0.0")));
+				Assert.True(File.Exists(Path.Combine(cache, "FromBaseHref.dll")));
 
-				Fixture.LoadFails("J6Base.resources", "1.0.0.0");
+				Fixture.LoadFails("FromBaseHref.resources", "1.0.0.0");
 				mgr.ShouldBeIgnoredCallback = ai => true;
-				Fixture.LoadFails("J6Other", "1.0.0.0");
+				Fixture.LoadFails("IgnoredByCallback", "1.0.0.0");
 				Assert.Equal(1, server.Requests.Count);
 			}
 		}
@@ -85,7 +85,7 @@ namespace SmartAssembly.Tests
 			{
 				MemoryStream zip = new MemoryStream();
 				using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-				foreach (string name in new[] { "J7Zip", "J7Default" })
+				foreach (string name in new[] { "Zipped", "ZippedByDefault" })
 					using (Stream entry = archive.CreateEntry(name + ".dll").Open())
 					{
 						byte[] lib = Fixture.Library(name, "1.0.0.0", name);
@@ -93,27 +93,27 @@ namespace SmartAssembly.Tests
 					}
 				string href = server.Put("zips/pkg.zip", zip.ToArray());
 				string cache = Fixture.NewDir();
-				SmartAssemblyManager mgr = Fixture.Hooked(Cache(cache) + Fixture.Dependent("J7Zip", "1.0.0.0", href + "?J7Zip.dll")
-					+ Fixture.Dependent("J7NoCallback", "1.0.0.0", href + "?J7NoCallback.dll"));
+				SmartAssemblyManager mgr = Fixture.Hooked(Cache(cache) + Fixture.Dependent("Zipped", "1.0.0.0", href + "?Zipped.dll")
+					+ Fixture.Dependent("ZippedWithoutCallback", "1.0.0.0", href + "?ZippedWithoutCallback.dll"));
 				ExtractFileInZipDelegate extract = (zipFile, entryName, filePath) =>
 				{
 					using (ZipArchive archive = ZipFile.OpenRead(zipFile))
 						archive.GetEntry(entryName).ExtractToFile(filePath, true);
 				};
 				mgr.ExtractFileInZipCallback = extract;
-				Assert.Equal("J7Zip", Fixture.Hello(Fixture.Load("J7Zip", "1.0.0.0")));
+				Assert.Equal("Zipped", Fixture.Hello(Fixture.Load("Zipped", "1.0.0.0")));
 				Assert.True(File.Exists(Path.Combine(cache, "ZipFiles", "zips", "pkg.zip")));
 
 				string packages = Fixture.NewDir();
 				SmartAssemblyManager byBase = Fixture.Hooked(Cache(Fixture.NewDir(), "packageFilePath='" + packages + "'")
 					+ "<loadLogic baseHref='" + server.BaseUri + "zips/' defaultZipFile='pkg.zip'/>");
 				byBase.ExtractFileInZipCallback = extract;
-				Assert.Equal("J7Default", Fixture.Hello(Fixture.Load("J7Default", "1.0.0.0")));
+				Assert.Equal("ZippedByDefault", Fixture.Hello(Fixture.Load("ZippedByDefault", "1.0.0.0")));
 				Assert.True(File.Exists(Path.Combine(packages, "pkg.zip")));
 				byBase.ShouldBeIgnoredCallback = ai => true;
 
 				mgr.ExtractFileInZipCallback = null;
-				Assert.True(Fixture.Mentions(Fixture.LoadFails("J7NoCallback", "1.0.0.0"), "Had not implemented ExtractFileInZip callback!"));
+				Assert.True(Fixture.Mentions(Fixture.LoadFails("ZippedWithoutCallback", "1.0.0.0"), "Had not implemented ExtractFileInZip callback!"));
 			}
 		}
 
@@ -126,17 +126,17 @@ namespace SmartAssembly.Tests
 				string[] caches = new string[3];
 				for (int i = 0; i < 3; i++)
 				{
-					string name = "J8Layout" + i;
+					string name = "Layout" + i;
 					string href = server.Put(name + ".dll", Fixture.Library(name, "1.0.0.0", types[i]));
 					caches[i] = Fixture.NewDir();
 					Fixture.Hooked(Cache(caches[i], "type='" + types[i] + "'") + Fixture.Dependent(name, "1.0.0.0", href));
 					Assert.Equal(types[i], Fixture.Hello(Fixture.Load(name, "1.0.0.0")));
 				}
-				string hash1 = new AssemblyIdentity("J8Layout1", "", "").GetHashCode().ToString("x");
-				string hash2 = new AssemblyIdentity("J8Layout2", "", "").GetHashCode().ToString("x");
-				Assert.True(File.Exists(Path.Combine(caches[0], "J8Layout0.dll")));
-				Assert.True(File.Exists(Path.Combine(caches[1], "J8Layout1", hash1, "1.0.0.0", "J8Layout1.dll")));
-				Assert.True(File.Exists(Path.Combine(caches[2], hash2, new Version(1, 0, 0, 0).GetHashCode().ToString("x"), "J8Layout2.dll")));
+				string hash1 = new AssemblyIdentity("Layout1", "", "").GetHashCode().ToString("x");
+				string hash2 = new AssemblyIdentity("Layout2", "", "").GetHashCode().ToString("x");
+				Assert.True(File.Exists(Path.Combine(caches[0], "Layout0.dll")));
+				Assert.True(File.Exists(Path.Combine(caches[1], "Layout1", hash1, "1.0.0.0", "Layout1.dll")));
+				Assert.True(File.Exists(Path.Combine(caches[2], hash2, new Version(1, 0, 0, 0).GetHashCode().ToString("x"), "Layout2.dll")));
 			}
 
 			string root = Fixture.NewDir();
@@ -153,7 +153,7 @@ namespace SmartAssembly.Tests
 			using (TestServer server = new TestServer())
 			{
 				string cache = Fixture.NewDir();
-				string[] names = { "J9Cached", "J9Same", "J9Newer", "J9Offline" };
+				string[] names = { "Cached", "Unchanged", "NewerLocal", "Offline" };
 				foreach (string name in names)
 				{
 					byte[] local = Fixture.Library(name, "1.0.0.0", "local");
@@ -162,21 +162,21 @@ namespace SmartAssembly.Tests
 					server.Put(name + ".dll", remote);
 					string file = Path.Combine(cache, name + ".dll");
 					File.WriteAllBytes(file, local);
-					File.SetLastWriteTime(file, server.LastModified.ToLocalTime().AddDays(name == "J9Newer" ? 1 : 0));
+					File.SetLastWriteTime(file, server.LastModified.ToLocalTime().AddDays(name == "NewerLocal" ? 1 : 0));
 				}
 				string checkRemote = "<dependentAssembly><assemblyIdentity name='{0}' notCheckRemoteWhileMatched='false'/>"
 					+ "<codeBase version='1.0.0.0' href='" + server.BaseUri + "{0}.dll'/></dependentAssembly>";
-				Fixture.Hooked(Cache(cache) + Fixture.Dependent("J9Cached", "1.0.0.0", server.BaseUri + "J9Cached.dll")
-					+ string.Format(checkRemote, "J9Same"));
-				Fixture.Hooked(Cache(cache) + "<loadLogic downloadNewerOnly='true'/>" + string.Format(checkRemote, "J9Newer"));
-				Fixture.Hooked(Cache(cache) + "<loadLogic workOffline='true'/>" + string.Format(checkRemote, "J9Offline"));
+				Fixture.Hooked(Cache(cache) + Fixture.Dependent("Cached", "1.0.0.0", server.BaseUri + "Cached.dll")
+					+ string.Format(checkRemote, "Unchanged"));
+				Fixture.Hooked(Cache(cache) + "<loadLogic downloadNewerOnly='true'/>" + string.Format(checkRemote, "NewerLocal"));
+				Fixture.Hooked(Cache(cache) + "<loadLogic workOffline='true'/>" + string.Format(checkRemote, "Offline"));
 
 				foreach (string name in names)
 					Assert.Equal("local", Fixture.Hello(Fixture.Load(name, "1.0.0.0")));
-				Assert.Equal(0, server.Count("J9Cached.dll"));
-				Assert.Equal(1, server.Count("J9Same.dll"));
-				Assert.Equal(1, server.Count("J9Newer.dll"));
-				Assert.Equal(0, server.Count("J9Offline.dll"));
+				Assert.Equal(0, server.Count("Cached.dll"));
+				Assert.Equal(1, server.Count("Unchanged.dll"));
+				Assert.Equal(1, server.Count("NewerLocal.dll"));
+				Assert.Equal(0, server.Count("Offline.dll"));
 			}
 		}
 
@@ -186,13 +186,13 @@ namespace SmartAssembly.Tests
 			using (TestServer server = new TestServer())
 			{
 				string direct = Fixture.NewDir();
-				Fixture.Hooked(Cache(direct) + Fixture.Dependent("J13Direct", "1.0.0.0",
-					server.Put("J13Direct.dll", Fixture.Library("J13Direct", "1.0.0.0", "direct"))));
-				Assert.Equal(Path.Combine(direct, "J13Direct.dll"), Fixture.Load("J13Direct", "1.0.0.0").Location);
+				Fixture.Hooked(Cache(direct) + Fixture.Dependent("LoadedDirectly", "1.0.0.0",
+					server.Put("LoadedDirectly.dll", Fixture.Library("LoadedDirectly", "1.0.0.0", "direct"))));
+				Assert.Equal(Path.Combine(direct, "LoadedDirectly.dll"), Fixture.Load("LoadedDirectly", "1.0.0.0").Location);
 
-				Fixture.Hooked(Cache(Fixture.NewDir()) + "<loadLogic loadMethod='ViaMemoryStream'/>" + Fixture.Dependent("J13Bytes", "1.0.0.0",
-					server.Put("J13Bytes.dll", Fixture.Library("J13Bytes", "1.0.0.0", "bytes"))));
-				Assembly bytes = Fixture.Load("J13Bytes", "1.0.0.0");
+				Fixture.Hooked(Cache(Fixture.NewDir()) + "<loadLogic loadMethod='ViaMemoryStream'/>" + Fixture.Dependent("LoadedFromBytes", "1.0.0.0",
+					server.Put("LoadedFromBytes.dll", Fixture.Library("LoadedFromBytes", "1.0.0.0", "bytes"))));
+				Assembly bytes = Fixture.Load("LoadedFromBytes", "1.0.0.0");
 				Assert.Equal("bytes", Fixture.Hello(bytes));
 				Assert.Equal("", bytes.Location);
 
@@ -213,14 +213,14 @@ namespace SmartAssembly.Tests
 			using (TestServer server = new TestServer())
 			{
 				string cache = Fixture.NewDir();
-				server.Put("J14Sym.sym", new byte[] { 1, 2, 3 });
+				server.Put("WithSymbols.sym", new byte[] { 1, 2, 3 });
 				Fixture.Hooked(Cache(cache) + "<loadLogic loadSymbols='true' symbolsFileExtName='sym'/>"
-					+ Fixture.Dependent("J14Sym", "1.0.0.0", server.Put("J14Sym.dll", Fixture.Library("J14Sym", "1.0.0.0", "sym")))
-					+ Fixture.Dependent("J14NoSym", "1.0.0.0", server.Put("J14NoSym.dll", Fixture.Library("J14NoSym", "1.0.0.0", "nosym"))));
-				Assert.Equal("sym", Fixture.Hello(Fixture.Load("J14Sym", "1.0.0.0")));
-				Assert.True(File.Exists(Path.Combine(cache, "J14Sym.sym")));
-				Assert.Equal("nosym", Fixture.Hello(Fixture.Load("J14NoSym", "1.0.0.0")));
-				Assert.Equal(1, server.Count("J14NoSym.sym"));
+					+ Fixture.Dependent("WithSymbols", "1.0.0.0", server.Put("WithSymbols.dll", Fixture.Library("WithSymbols", "1.0.0.0", "sym")))
+					+ Fixture.Dependent("WithoutSymbols", "1.0.0.0", server.Put("WithoutSymbols.dll", Fixture.Library("WithoutSymbols", "1.0.0.0", "nosym"))));
+				Assert.Equal("sym", Fixture.Hello(Fixture.Load("WithSymbols", "1.0.0.0")));
+				Assert.True(File.Exists(Path.Combine(cache, "WithSymbols.sym")));
+				Assert.Equal("nosym", Fixture.Hello(Fixture.Load("WithoutSymbols", "1.0.0.0")));
+				Assert.Equal(1, server.Count("WithoutSymbols.sym"));
 			}
 		}
 	}
