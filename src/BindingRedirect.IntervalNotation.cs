@@ -224,7 +224,7 @@ namespace SmartAssembly
 			if(null == verString)
 				throw new ArgumentNullException("verString");
 			Version firstVersion;
-			char[] sep_bnd1 = new char[3]{','//, List
+			char[] sep_bnd1 = new char[3]{VersionRange.List_Separator
 				, VersionRange.Right_Inclusive
 				, VersionRange.Right_Exclusive};
 			char[] sep_bnd2 = new char[2]{VersionRange.Left_Inclusive, VersionRange.Left_Exclusive};
